@@ -31,8 +31,8 @@ namespace RFMassHunterS
 		// including queue of tasks to be performed
 		private PicLauncherClass _picLauncher;
 		/// <summary>
-		/// None of the _picLauncher, _acqEng, _wklsEng, _wcm, _wdm or _inst fields is assigned in
-		/// this class; each Op that touches them checks for null or relies on a catch.
+		/// The _picLauncher, _acqEng, _wklsEng, _wcm, _wdm and _inst fields are assigned only by
+		/// ConnectToMassHunter; each Op that touches them checks for null or relies on a catch.
 		/// </summary>
 		private AgtPicEng _acqEng;
 		private AgtPicEng _wklsEng;
@@ -427,7 +427,7 @@ namespace RFMassHunterS
 			// Both the batch folder and the final .d path are checked, so a sample name containing
 			// ".." cannot leave the data directory.
 			if (!IsInsideDirectory(_sharedData.DataDirectory, data_path)
-				|| !IsInsideDirectory(_sharedData.DataDirectory, data_path + "\\" + seq_name + ".d")
+				|| !IsInsideDirectory(_sharedData.DataDirectory, data_path + "/" + seq_name + ".d")
 				|| !IsInsideDirectory(_sharedData.MethodDirectory, method)) {
 				string msg = CurrentMethodName() + " Error : sample path is outside the configured directories";
 				log(msg, IComponent_ENUMS.LOG_LEVEL.ERROR);
@@ -451,7 +451,7 @@ namespace RFMassHunterS
 
 			// The .d suffix is added only after the directory is created, so the batch folder is
 			// made and the .d path is left for acquisition to write.
-			data_path = data_path + "\\" + seq_name + ".d";
+			data_path = data_path + "/" + seq_name + ".d";
 			
 			count += 1;
 

@@ -45,7 +45,7 @@ namespace RFMassHunterS
 
 				// Any exception thrown while starting the component is swallowed here, so the
 				// process exits without a message.
-				Component.Component.main<RFMassHunterS>(str_args) ;
+				Biocius.Component.Component.main<RFMassHunterS>(str_args) ;
 
 			} catch (Exception) {
 			}
@@ -304,7 +304,7 @@ namespace RFMassHunterS
 
 			// NotifyMassSpec compares the file name of this path with EquilibrateMethod to tell
 			// equilibration runs from others.
-			sample_data.Method = _sharedData.MethodDirectory + "\\" + method;
+			sample_data.Method = _sharedData.MethodDirectory + "/" + method;
 
 
 			sample_data.Data_path = _sharedData.DataDirectory + 
