@@ -33,7 +33,6 @@ namespace RFMassHunterS.Tests
 	{
 		private string _dir = Directory.CreateTempSubdirectory("rfms").FullName;
 		private RecordingRapidFire _rapidFire = new RecordingRapidFire();
-		private int _rapidFirePort;
 		private IMassSpec _ms;
 
 		private static int FreePort()
@@ -77,9 +76,9 @@ namespace RFMassHunterS.Tests
 		private void Connect()
 		{
 			Start();
-			_rapidFirePort = Remote.Serve(0, typeof(RapidFireIF), _rapidFire);
-			_ms.connect_rem_server("127.0.0.1", _rapidFirePort);
-			_ms.connect_mass_spec("127.0.0.1", _rapidFirePort);
+			int rapidFirePort = Remote.Serve(0, typeof(RapidFireIF), _rapidFire);
+			_ms.connect_rem_server("127.0.0.1", rapidFirePort);
+			_ms.connect_mass_spec("127.0.0.1", rapidFirePort);
 			WaitFor(() => { _ms.is_connected_mass_spec(out int c); return c == 1; });
 		}
 
@@ -125,8 +124,8 @@ namespace RFMassHunterS.Tests
 			_ms.is_connected_rem_server(out int connected);
 			Assert.Equal(0, connected);
 
-			_rapidFirePort = Remote.Serve(0, typeof(RapidFireIF), _rapidFire);
-			_ms.connect_rem_server("127.0.0.1", _rapidFirePort);
+			int rapidFirePort = Remote.Serve(0, typeof(RapidFireIF), _rapidFire);
+			_ms.connect_rem_server("127.0.0.1", rapidFirePort);
 			WaitFor(() => { _ms.is_connected_rem_server(out int c); return c == 1; });
 			WaitFor(() => _rapidFire.Calls.Contains("initialize RapidFire")
 				&& _rapidFire.Calls.Any(call => call.StartsWith("log_msg RFMassHunterS:")));
@@ -137,13 +136,13 @@ namespace RFMassHunterS.Tests
 		{
 			Start();
 			_ms.connect_mass_spec("localhost", 1);
-			_rapidFirePort = Remote.Serve(0, typeof(RapidFireIF), _rapidFire);
-			_ms.connect_rem_server("127.0.0.1", _rapidFirePort);
+			int rapidFirePort = Remote.Serve(0, typeof(RapidFireIF), _rapidFire);
+			_ms.connect_rem_server("127.0.0.1", rapidFirePort);
 			WaitFor(() => { _ms.is_connected_rem_server(out int c); return c == 1; });
 			_ms.is_connected_mass_spec(out int refused);
 			Assert.Equal(0, refused);
 
-			_ms.connect_mass_spec("localhost", _rapidFirePort);
+			_ms.connect_mass_spec("localhost", rapidFirePort);
 			WaitFor(() => { _ms.is_connected_mass_spec(out int c); return c == 1; });
 			_ms.get_instrument_name(out string name);
 			Assert.False(string.IsNullOrEmpty(name));
