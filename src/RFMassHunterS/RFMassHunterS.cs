@@ -43,11 +43,13 @@ namespace RFMassHunterS
 
 				List<string> str_args = new List<string>(args);
 
-				// Any exception thrown while starting the component is swallowed here, so the
-				// process exits without a message.
+				// Any exception thrown while starting the component is written to stderr, and the
+				// process exits with 1.
 				Biocius.Component.Component.main<RFMassHunterS>(str_args) ;
 
-			} catch (Exception) {
+			} catch (Exception e) {
+				Console.Error.WriteLine(e);
+				Environment.ExitCode = 1;
 			}
 
 		}
